@@ -1,0 +1,6 @@
+CREATE TABLE ProjectInfor (ID INTEGER PRIMARY KEY, GCBH TEXT, XiangMuMC TEXT, XMType TEXT, BiaoDuanType TEXT, IsZGYS INTEGER, UseZBTempCode TEXT, DBVersion INTEGER, DQInfo TEXT);
+CREATE TABLE ProjectInforEx (Key TEXT PRIMARY KEY, Value TEXT);
+CREATE TABLE TBFiles (ID INTEGER PRIMARY KEY AUTOINCREMENT, FileName TEXT, RealName TEXT, FileGuid TEXT, FileType INTEGER, FileCatalog TEXT, ZBDYTimes INTEGER DEFAULT 0, BinFile BLOB, PDFFile BLOB);
+CREATE TABLE TBFileForm (FileName TEXT, FileCatalog TEXT, DisplayType INTEGER, FileLX INTEGER);
+CREATE TABLE TBYiLanBiao (mc TEXT, Type INTEGER, value TEXT, AttributeBeiZhu TEXT, dw TEXT);
+INSERT INTO TBFileForm (FileName, FileCatalog, DisplayType, FileLX) VALUES ('投标工程量清单', '经济标', 3, 0);
