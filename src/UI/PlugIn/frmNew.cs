@@ -27,7 +27,7 @@ namespace TorveRex_PlugIn
         {
             Text = "新建工程";
             ClientSize = new Size(480, 265);
-            StartPosition = FormStartPosition.CenterParent;
+            StartPosition = FormStartPosition.CenterScreen;
             txtZBFile = AddTextBox("招标工程量清单", 0, () => ChooseFile(txtZBFile, new OpenFileDialog()));
             txtXiangMuMC = AddTextBox("项目名称", 1, null);
             txtGCBH = AddTextBox("项目编号", 2, null);
