@@ -76,7 +76,7 @@ namespace TorveRex_PlugIn
             base.OnFormClosed(e);
             try
             {
-                TBContext.CloseProject();
+                if (TBContext.IsOpened) TBContext.CloseProject();
             }
             catch (Exception ex)
             {
