@@ -99,7 +99,7 @@ namespace TorveRex.Bizlogic.@global
 
         public void ZipDir(string dir, string zipFile, string password)
         {
-            new FastZip { Password = password == "" ? null : password, CreateEmptyDirectories = true }.CreateZip(zipFile, dir, true, null);
+            new FastZip { Password = password == "" ? null : password, CreateEmptyDirectories = true, UseUnicode = true }.CreateZip(zipFile, dir, true, null);
         }
     }
 }
