@@ -28,7 +28,7 @@ namespace TorveRex_PlugIn
             Text = "新建工程";
             ClientSize = new Size(480, 265);
             StartPosition = FormStartPosition.CenterScreen;
-            txtZBFile = AddTextBox("招标工程量清单", 0, () => ChooseFile(txtZBFile, new OpenFileDialog()));
+            txtZBFile = AddTextBox("招标工程量清单", 0, () => ChooseFile(txtZBFile, new OpenFileDialog { Filter = "招标工程量清单(*." + TBContext.BasicDB.EconZBFileFilter + ")|*." + TBContext.BasicDB.EconZBFileFilter }));
             txtXiangMuMC = AddTextBox("项目名称", 1, null);
             txtGCBH = AddTextBox("项目编号", 2, null);
             cboXMType = AddComboBox("项目类型", 3, "1", "2", "3", "4");
@@ -69,11 +69,10 @@ namespace TorveRex_PlugIn
 
         private void ChooseFile(TextBox txt, FileDialog dlg)
         {
-            if (dlg.Filter == "") dlg.Filter = "招标工程量清单(*." + TBContext.BasicDB.EconZBFileFilter + ")|*." + TBContext.BasicDB.EconZBFileFilter;
             if (dlg.ShowDialog() == DialogResult.OK) txt.Text = dlg.FileName;
         }
 
-        /// <summary>Creates the project database from the shipped schema, writes the project file and calls CreateFinish.</summary>
+        /// <summary>Creates the project database from the shipped schema and calls CreateFinish, whose InsertQDZBFile writes the project file.</summary>
         private void Create()
         {
             if (!File.Exists(txtZBFile.Text) || txtXiangMuMC.Text == "" || txtGCBH.Text == "" || txtFile.Text == "")
@@ -102,8 +101,6 @@ namespace TorveRex_PlugIn
                 {
                     db.CloseConn();
                 }
-                TBContext.FireDoProcess("新建工程", 50);
-                TBContext.PackProject(txtFile.Text, newDBFile, newSaveData);
                 TBContext.FireDoProcess("新建工程", 100);
                 CreateFinish(txtFile.Text);
             }
@@ -118,7 +115,7 @@ namespace TorveRex_PlugIn
 
         protected abstract void CreateFinish(string FileName);
 
-        /// <summary>Puts the chosen tender bill into the new project file as its FileType 99 record.</summary>
+        /// <summary>Puts the chosen tender bill into the new project as its FileType 99 record and writes the project file.</summary>
         protected void InsertQDZBFile()
         {
             string name = Path.GetFileName(txtZBFile.Text);
