@@ -47,6 +47,19 @@ namespace TorveRex.Tests
         }
 
         [Fact]
+        public void CreateFromAnEmptyTenderBillOpensTheProjectWithoutTheExportOffer()
+        {
+            TBContext ctx = Fixture.Context();
+            string zb = Path.Combine(Fixture.NewDir(), "招标.xml");
+            File.WriteAllText(zb, "");
+            TBForm frm = NewForm(ctx, zb, "义乌新工程", "YW-002", Path.Combine(Fixture.NewDir(), "新工程.tbp"));
+            UI.All(frm).OfType<ComboBox>().First().SelectedIndex = 1;
+            Assert.Empty(UI.Run(() => UI.Click(frm, "新建")));
+            Assert.True(ctx.IsOpened);
+            Application.OpenForms.OfType<MainForm>().Single().Close();
+        }
+
+        [Fact]
         public void CreateWithAnEmptyFieldIsRefused()
         {
             TBContext ctx = Fixture.Context();

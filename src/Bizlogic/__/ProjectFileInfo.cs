@@ -64,7 +64,7 @@ namespace TorveRex.Bizlogic.义乌
                     string xmName = Path.GetFileNameWithoutExtension(ProjectFile);
                     // The copy gets a fresh GUID name so an existing file of the same name in the
                     // folder is not overwritten.
-                    string newPrjFile = ProjectFile.Replace(xmName, Guid.NewGuid().ToString());
+                    string newPrjFile = Path.Combine(Path.GetDirectoryName(ProjectFile), Guid.NewGuid().ToString() + Path.GetExtension(ProjectFile));
                     File.Copy(ProjectFile,newPrjFile);
                     ProjectFile = newPrjFile;
                 }
@@ -243,7 +243,7 @@ namespace TorveRex.Bizlogic.义乌
                                     ms.Position = 0;
                                     byte[] content = new byte[ms.Length];
                                     ms.Read(content, 0, content.Length);
-                                    File.WriteAllBytes(sourceFilePath + "\\" + fileCatalog + "\\" + fileName, content);
+                                    File.WriteAllBytes(xmlFile, content);
                                 }
                             }
                             catch

@@ -127,6 +127,7 @@ namespace TorveRex.UI.DQValteTix
                             }
                         }
                     }
+                    ex = "";
                     if (base.webBrowser1.Document != null)
                     {
                         string htmlAttribute = base.GetHtmlAttribute(str4);
@@ -138,8 +139,7 @@ namespace TorveRex.UI.DQValteTix
                         }
                         ex = ComFunction.GetHtmlValue(base.webBrowser1.Document, htmlAttribute);
                     }
-                    // When the browser has no document, ex still holds the value from the previous
-                    // row (or "" on the first), so the comparison runs against that stale value.
+                    // When the browser has no document, the row is compared against "".
                     if (ex != str2)
                     {
                         str5 = str5 + str4 + "与投标函中的不一致\r\n";
@@ -152,9 +152,10 @@ namespace TorveRex.UI.DQValteTix
                         string strFileName = "";
                         byte[] fileByFileType = base.TBContext.ProjectFileInfo.GetFileByFileType("330", out strFileName, 0);
                         // With no bill file the dialog is closed with OK and the check passes,
-                        // even if earlier rows already collected mismatches.
+                        // unless earlier rows already collected mismatches; those are shown.
                         if (fileByFileType == null)
                         {
+                            if (!string.IsNullOrEmpty(str5)) break;
                             base.DialogResult = DialogResult.OK;
                             return true;
                         }
@@ -349,10 +350,13 @@ namespace TorveRex.UI.DQValteTix
                             document.XmlResolver = null;
                             document.Load(str6 + @"\" + str5);
                         }
-                        // SelectSingleNode returns null when the path matches nothing, and the
-                        // next line then throws.
+                        // A path that matches nothing leaves the value empty.
                         XmlNode node = document.SelectSingleNode(path);
-                        if (string.IsNullOrEmpty(attr))
+                        if (node == null)
+                        {
+                            val = "";
+                        }
+                        else if (string.IsNullOrEmpty(attr))
                         {
                             val = node.InnerText;
                         }

@@ -57,15 +57,15 @@ namespace TorveRex.UI.DQValteTix
                 FileOpi.Delete(TestFile);
             }
             catch { }
-            TBContext.FireInitProcessBar("准备校验标书", 0, 100, SowType.Dialog);
-
-            string KBDir = TBContext.TemplateTmpKBPath;
-            // Start from an empty unpack folder so files from an earlier check cannot mix in.
-            if (Directory.Exists(KBDir)) Directory.Delete(KBDir, true);
-            Directory.CreateDirectory(KBDir);
-            KaiBiaoManage kbManage = new KaiBiaoManage(this.TBContext);
             try
             {
+                TBContext.FireInitProcessBar("准备校验标书", 0, 100, SowType.Dialog);
+
+                string KBDir = TBContext.TemplateTmpKBPath;
+                // Start from an empty unpack folder so files from an earlier check cannot mix in.
+                if (Directory.Exists(KBDir)) Directory.Delete(KBDir, true);
+                Directory.CreateDirectory(KBDir);
+                KaiBiaoManage kbManage = new KaiBiaoManage(this.TBContext);
                 //拆分标书
                 string KBBSDir, KBYBBDir, KBYBBGuid, BSXSDXPath;
                 try

@@ -52,7 +52,7 @@ namespace TorveRex.UI.DQValteTix
                 // Newest tender issue first (ZBDYTimes desc), so row 0 is the latest stored bill
                 // with this name.
                 DataView dv = this.TBContext.ProjectFileInfo.ExecuteDataView("select BinFile,RealName from TBFiles where FileType=12 and RealName ='" + file + "' order by ZBDYTimes desc");
-                if (dv.Count != 0 && dv[0]["BinFile"] != null)
+                if (dv.Count != 0 && dv[0]["BinFile"] != DBNull.Value)
                 {
                     content = dv[0]["BinFile"] as byte[];
                     #region  转化文件内容格式
@@ -84,23 +84,26 @@ namespace TorveRex.UI.DQValteTix
                     if (content == null)
                     {
                         content = this.TBContext.ProjectFileInfo.GetFileByFileType("99", out file, 0);
-                        #region  转化文件内容格式
-                        MemoryStream ms = new MemoryStream(content);
-                        //文档
-                        XmlDocument doc = new XmlDocument();
-                        doc.XmlResolver = null;
-                        doc.Load(ms);
+                        if (content != null)
+                        {
+                            #region  转化文件内容格式
+                            MemoryStream ms = new MemoryStream(content);
+                            //文档
+                            XmlDocument doc = new XmlDocument();
+                            doc.XmlResolver = null;
+                            doc.Load(ms);
 
-                        //转换文档根节点名
-                        doc.InnerXml = doc.InnerXml.Replace("JingJiBiao", "浙江省建设工程计价成果文件数据标准");
-                        XmlNode rootNode = doc.SelectSingleNode("/浙江省建设工程计价成果文件数据标准");
+                            //转换文档根节点名
+                            doc.InnerXml = doc.InnerXml.Replace("JingJiBiao", "浙江省建设工程计价成果文件数据标准");
+                            XmlNode rootNode = doc.SelectSingleNode("/浙江省建设工程计价成果文件数据标准");
 
-                        ms = new MemoryStream();
-                        doc.Save(ms);
-                        ms.Position = 0;
-                        content = new byte[ms.Length];
-                        ms.Read(content, 0, content.Length);
-                        #endregion
+                            ms = new MemoryStream();
+                            doc.Save(ms);
+                            ms.Position = 0;
+                            content = new byte[ms.Length];
+                            ms.Read(content, 0, content.Length);
+                            #endregion
+                        }
                     }
 
                 }
@@ -112,9 +115,9 @@ namespace TorveRex.UI.DQValteTix
                     if (MsgBox.ShowQuestionYesNo("是否需要导出工程量清单?"))
                     {
                         string filter = this.TBContext.BasicDB.EconZBFileFilter;
-                        // The stored name's extension text is swapped for the regional tender file
+                        // The stored name's extension is swapped for the regional tender file
                         // filter, so the saved file carries the expected extension.
-                        file = file.Replace("xml", filter);
+                        file = Path.ChangeExtension(file, filter);
                         //根据项目名称确定保存文件名
                         SaveFileDialog dlg = new SaveFileDialog();
                         dlg.FileName = this.TBContext.ProjectFileInfo.CurrentProject.XiangMuMC + file;

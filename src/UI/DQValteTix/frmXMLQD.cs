@@ -143,13 +143,13 @@ namespace TorveRex.UI.DQValteTix
                         }
 
                         // The imported bill must carry the same interface version recorded from
-                        // the tender when the project was opened; otherwise the grid is left empty
-                        // and nothing is filled.
+                        // the tender when the project was opened; otherwise the grid is left empty,
+                        // nothing is filled and the import fails, so the bill is not stored.
                         string zbtbversion = this.TBContext.ProjectFileInfo.GetProjectInforEx("招标清单版本");
                         if (zbtbversion != version)
                         {                           
                             MsgBox.ShowWarning("请导入和招标对应的清单！！！");
-                            return;
+                            throw new Exception("请导入和招标对应的清单！！！");
                         }
 
                         // Version 2.0 selects schema check area 198; any other value, including a
