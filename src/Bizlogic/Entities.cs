@@ -3,7 +3,6 @@ namespace TorveRex.Bizlogic.Entities
     /// <summary>The row of the project database's ProjectInfor table.</summary>
     public class ProjectInfor
     {
-        public int ID { get; set; }
         public string GCBH { get; set; } = "";
         public string XiangMuMC { get; set; } = "";
         public string XMType { get; set; } = "";
