@@ -81,37 +81,36 @@ namespace TorveRex.UI.DQValteTix
         {
             WebBrowser browser = null;
             XmlDocument document = null;
-            string ex = "";
-            string str5 = "";
-            Dictionary<string, string[]> qDHashTable = this.GetQDHashTable();
-            foreach (DataRowView view2 in base.KBYLB.DefaultView)
+            string docValue = "";
+            string msg = "";
+            Dictionary<string, string[]> qdHashTable = this.GetQDHashTable();
+            foreach (DataRowView row in base.KBYLB.DefaultView)
             {
-                string str3 = view2["Attribute"].ToString();
-                view2["AttributeBeiZhu"].ToString();
-                string str2 = view2["value"].ToString();
-                string str4 = view2["Key"].ToString();
+                string attribute = row["Attribute"].ToString();
+                string value = row["value"].ToString();
+                string key = row["Key"].ToString();
                 // Rows whose attribute is empty, or contains neither "EP" nor "SYS_"
                 // (case-insensitive), are checked against the bid letter shown in the browser; all
                 // other rows are checked against the priced bill XML.
-                if (string.IsNullOrEmpty(str3) || (!str3.ToUpper().Contains("EP") && !str3.ToUpper().Contains("SYS_")))
+                if (string.IsNullOrEmpty(attribute) || (!attribute.ToUpper().Contains("EP") && !attribute.ToUpper().Contains("SYS_")))
                 {
                     // The local browser acts only as a "loaded once" flag. The page itself is
                     // always loaded into the form's webBrowser1, and this happens at most once per
                     // call.
                     if (browser == null)
                     {
-                        DataView view = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileLX = 1");
-                        if (view.Count == 0)
+                        DataView letterForms = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileLX = 1");
+                        if (letterForms.Count == 0)
                         {
-                            view = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileName like '%投标函及投标函附录（有报价）%'");
+                            letterForms = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileName like '%投标函及投标函附录（有报价）%'");
                         }
                         // No bid letter, or one whose DisplayType is "25", means nothing can be
                         // compared, so the check passes.
-                        if ((view.Count == 0) || (view[0][2].ToString() == "25"))
+                        if ((letterForms.Count == 0) || (letterForms[0][2].ToString() == "25"))
                         {
                             return true;
                         }
-                        string htmlfilepath = base.TBContext.ProjectFileInfo.GetFile(view[0][0].ToString(), view[0][1].ToString(), true);
+                        string htmlfilepath = base.TBContext.ProjectFileInfo.GetFile(letterForms[0][0].ToString(), letterForms[0][1].ToString(), true);
                         if (!string.IsNullOrEmpty(htmlfilepath))
                         {
                             base.TBContext.CopyTempCtyle();
@@ -127,35 +126,35 @@ namespace TorveRex.UI.DQValteTix
                             }
                         }
                     }
-                    ex = "";
+                    docValue = "";
                     if (base.webBrowser1.Document != null)
                     {
-                        string htmlAttribute = base.GetHtmlAttribute(str4);
+                        string htmlAttribute = base.GetHtmlAttribute(key);
                         if (string.IsNullOrEmpty(htmlAttribute))
                         {
                             // A key with no mapped HTML attribute is skipped, so it can never
                             // produce a mismatch.
                             continue;
                         }
-                        ex = ComFunction.GetHtmlValue(base.webBrowser1.Document, htmlAttribute);
+                        docValue = ComFunction.GetHtmlValue(base.webBrowser1.Document, htmlAttribute);
                     }
                     // When the browser has no document, the row is compared against "".
-                    if (ex != str2)
+                    if (docValue != value)
                     {
-                        str5 = str5 + str4 + "与投标函中的不一致\r\n";
+                        msg = msg + key + "与投标函中的不一致\r\n";
                     }
                 }
                 else
                 {
                     if (document == null)
                     {
-                        string strFileName = "";
-                        byte[] fileByFileType = base.TBContext.ProjectFileInfo.GetFileByFileType("330", out strFileName, 0);
+                        string fileName = "";
+                        byte[] bill = base.TBContext.ProjectFileInfo.GetFileByFileType("330", out fileName, 0);
                         // With no bill file the dialog is closed with OK and the check passes,
                         // unless earlier rows already collected mismatches; those are shown.
-                        if (fileByFileType == null)
+                        if (bill == null)
                         {
-                            if (!string.IsNullOrEmpty(str5)) break;
+                            if (!string.IsNullOrEmpty(msg)) break;
                             base.DialogResult = DialogResult.OK;
                             return true;
                         }
@@ -163,36 +162,36 @@ namespace TorveRex.UI.DQValteTix
                         // The bill bytes are written under their stored file name in the template
                         // temp folder. Any earlier copy is deleted first so the load reads this
                         // project's bill.
-                        if (File.Exists(path + @"\" + strFileName))
+                        if (File.Exists(path + @"\" + fileName))
                         {
-                            File.Delete(path + @"\" + strFileName);
+                            File.Delete(path + @"\" + fileName);
                         }
-                        File.WriteAllBytes(path + @"\" + strFileName, fileByFileType);
+                        File.WriteAllBytes(path + @"\" + fileName, bill);
                         document = new XmlDocument();
                         // Clearing XmlResolver stops the loader from fetching external DTDs or
                         // entities named in the bill file.
                         document.XmlResolver = null;
-                        document.Load(path + @"\" + strFileName);
+                        document.Load(path + @"\" + fileName);
                     }
                     // This test is case-sensitive, unlike the upper-cased one above, so an
                     // attribute such as "SYS_x" reaches the bill branch but is still compared
                     // here. Only keys listed in GetQDHashTable are compared; any other key is
                     // skipped silently.
-                    if (!str3.Contains("sys_") && qDHashTable.ContainsKey(str4))
+                    if (!attribute.Contains("sys_") && qdHashTable.ContainsKey(key))
                     {
-                        ex = base.GetQDAttributeValue(str4, document, qDHashTable[str4]);
-                        if (ex != str2)
+                        docValue = base.GetQDAttributeValue(key, document, qdHashTable[key]);
+                        if (docValue != value)
                         {
-                            str5 = str5 + str4 + "与清单中的不一致\r\n";
+                            msg = msg + key + "与清单中的不一致\r\n";
                         }
                     }
                 }
             }
             // All mismatches are collected first and shown in a single message. Returning false
             // tells the caller to stop bid generation.
-            if (!string.IsNullOrEmpty(str5))
+            if (!string.IsNullOrEmpty(msg))
             {
-                MessageBox.Show(str5);
+                MessageBox.Show(msg);
                 return false;
             }
             return true;
@@ -218,7 +217,7 @@ namespace TorveRex.UI.DQValteTix
                 dictionary.Add("质保期", "EP_工期");
                 return dictionary;
             }
-            if (this.TBContext.ProjectFileInfo.CurrentProject.UseZBTempCode.ToString() == "YWTYFB")
+            if (this.TBContext.ProjectFileInfo.CurrentProject.UseZBTempCode == "YWTYFB")
             {
                 dictionary.Add("投标人名称", "sys_TBDW");
                 dictionary.Add("投标总价", "Ept_Tbzj");
@@ -245,24 +244,24 @@ namespace TorveRex.UI.DQValteTix
             DataRow row2;
             if (!base.DesignMode)
             {
-                DataView view = base.TBContext.BasicDB.GetKaiBiaoInfo(base.TBContext.Area, base.TBContext.DQInfo, base.TBContext.ProjectFileInfo.CurrentProject.BiaoDuanType, base.TBContext.ProjectFileInfo.CurrentProject.XMType);
+                DataView definitions = base.TBContext.BasicDB.GetKaiBiaoInfo(base.TBContext.Area, base.TBContext.DQInfo, base.TBContext.ProjectFileInfo.CurrentProject.BiaoDuanType, base.TBContext.ProjectFileInfo.CurrentProject.XMType);
                 base.KBYLB = base.TBContext.ProjectFileInfo.ExecuteDataView("select  mc as [key],[Type],[value],AttributeBeiZhu,dw as keyExt from TBYiLanBiao where mc is not null and mc<>''").Table;
                 base.KBYLB.Columns.Add("Attribute");
                 // Saved rows or the "YWJYZBFB" template discard the definition rows, so only saved
                 // rows are shown.
                 if ((base.KBYLB.Rows.Count > 0) || (base.TBContext.ProjectFileInfo.CurrentProject.UseZBTempCode == "YWJYZBFB"))
                 {
-                    view.Table.Rows.Clear();
+                    definitions.Table.Rows.Clear();
                 }
                 // A pre-qualification project shows only the bidder name. It replaces whatever
                 // definition rows remain, but saved KBYLB rows stay.
                 if (base.TBContext.ProjectFileInfo.CurrentProject.IsZGYS == 1)
                 {
-                    view.Table.Rows.Clear();
-                    row2 = view.Table.NewRow();
+                    definitions.Table.Rows.Clear();
+                    row2 = definitions.Table.NewRow();
                     row2["KeyName"] = "投标人名称";
                     row2["Attribute"] = "sys_TBDW";
-                    view.Table.Rows.Add(row2);
+                    definitions.Table.Rows.Add(row2);
                 }
                 XmlDocument document = null;
                 WebBrowser browser = null;
@@ -273,16 +272,16 @@ namespace TorveRex.UI.DQValteTix
                     base.KBYLB.Rows.Clear();
                 }
 
-                foreach (DataRowView view2 in view)
+                foreach (DataRowView definition in definitions)
                 {
-                    string strKey = view2["KeyName"].ToString();
-                    string keyExt = view2["keyExt"].ToString();
-                    string attr = view2["Attribute"].ToString();
-                    string path = view2["AtrrPath"].ToString();
-                    string dq = "";
-                    if (view2.Row.Table.Columns.Contains("KeyType"))
+                    string strKey = definition["KeyName"].ToString();
+                    string keyExt = definition["keyExt"].ToString();
+                    string attr = definition["Attribute"].ToString();
+                    string path = definition["AtrrPath"].ToString();
+                    string keyType = "";
+                    if (definition.Row.Table.Columns.Contains("KeyType"))
                     {
-                        dq = view2["KeyType"].ToString();
+                        keyType = definition["KeyType"].ToString();
                     }
                     string val = "";
                     // A row with no XPath is read from the bid letter HTML. If it also has no
@@ -297,12 +296,12 @@ namespace TorveRex.UI.DQValteTix
                         {
                             if (browser == null)
                             {
-                                DataView view3 = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileLX = 1");
-                                if (view3.Count == 0)
+                                DataView letterForms = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileLX = 1");
+                                if (letterForms.Count == 0)
                                 {
-                                    view3 = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileName like '%投标函%'");
+                                    letterForms = base.TBContext.ProjectFileInfo.ExecuteDataView("Select FileName,FileCatalog,DisplayType From TBFileForm Where FileName like '%投标函%'");
                                 }
-                                if ((view3.Count == 0) || (view3[0][2].ToString() == "25"))
+                                if ((letterForms.Count == 0) || (letterForms[0][2].ToString() == "25"))
                                 {
                                     // A missing bid letter aborts loading with a message. The form
                                     // stays open with whatever rows were built so far.
@@ -310,7 +309,7 @@ namespace TorveRex.UI.DQValteTix
                                     return;
                                 }
 
-                                String htmlfilepath = base.TBContext.ProjectFileInfo.GetFile(view3[0][0].ToString(), view3[0][1].ToString(), true);
+                                String htmlfilepath = base.TBContext.ProjectFileInfo.GetFile(letterForms[0][0].ToString(), letterForms[0][1].ToString(), true);
                                 if (!string.IsNullOrEmpty(htmlfilepath))
                                 {
                                     base.TBContext.CopyTempCtyle();
@@ -333,22 +332,22 @@ namespace TorveRex.UI.DQValteTix
                     {
                         if (document == null)
                         {
-                            string str5 = "";
-                            byte[] fileByFileType = base.TBContext.ProjectFileInfo.GetFileByFileType("330", out str5, 0);
-                            if (fileByFileType == null)
+                            string fileName = "";
+                            byte[] bill = base.TBContext.ProjectFileInfo.GetFileByFileType("330", out fileName, 0);
+                            if (bill == null)
                             {
                                 base.DialogResult = DialogResult.OK;
                                 return;
                             }
-                            string str6 = base.TBContext.TemplateTmpPath;
-                            if (File.Exists(str6 + @"\" + str5))
+                            string tmpPath = base.TBContext.TemplateTmpPath;
+                            if (File.Exists(tmpPath + @"\" + fileName))
                             {
-                                File.Delete(str6 + @"\" + str5);
+                                File.Delete(tmpPath + @"\" + fileName);
                             }
-                            File.WriteAllBytes(str6 + @"\" + str5, fileByFileType);
+                            File.WriteAllBytes(tmpPath + @"\" + fileName, bill);
                             document = new XmlDocument();
                             document.XmlResolver = null;
-                            document.Load(str6 + @"\" + str5);
+                            document.Load(tmpPath + @"\" + fileName);
                         }
                         // A path that matches nothing leaves the value empty.
                         XmlNode node = document.SelectSingleNode(path);
@@ -375,7 +374,7 @@ namespace TorveRex.UI.DQValteTix
                     // The column check covers the case where KBYLB lacks AttributeBeiZhu.
                     if (row.Table.Columns.Contains("AttributeBeiZhu"))
                     {
-                        row["AttributeBeiZhu"] = dq;
+                        row["AttributeBeiZhu"] = keyType;
                     }
                     base.KBYLB.Rows.Add(row);
                 }
@@ -388,14 +387,14 @@ namespace TorveRex.UI.DQValteTix
                 {
                     base.Visible = true;
                     Rectangle workingArea = Screen.GetWorkingArea(this);
-                    // The form is centred on a fixed size: 0xaf is 175 (half of 350 wide) and 150
+                    // The form is centred on a fixed size: 175 is half of 350 wide and 150
                     // is half of 300 high. On a 1920×1040 working area this gives (785, 370).
-                    base.Location = new Point((workingArea.Width / 2) - 0xaf, (workingArea.Height / 2) - 150);
+                    base.Location = new Point((workingArea.Width / 2) - 175, (workingArea.Height / 2) - 150);
                     base.dataGridView1.AutoGenerateColumns = false;
                     base.dataGridView1.DataSource = base.KBYLB;
                     // This count decides whether the empty cells become editable. They are
                     // editable unless exactly one form of DisplayType 19 or 9 exists.
-                    int num2 = base.TBContext.ProjectFileInfo.ExecuteToInt("select count(*) from TBFileForm where DisplayType in (19,9)");
+                    int formCount = base.TBContext.ProjectFileInfo.ExecuteToInt("select count(*) from TBFileForm where DisplayType in (19,9)");
                     for (int i = 0; i < base.dataGridView1.Rows.Count; i++)
                     {
                         row2 = ((DataRowView) base.dataGridView1.Rows[i].DataBoundItem).Row;
@@ -405,12 +404,12 @@ namespace TorveRex.UI.DQValteTix
                         if (!row2["Attribute"].ToString().StartsWith("EP_") && !row2["Attribute"].ToString().StartsWith("sys_TBDW") && string.IsNullOrEmpty(base.dataGridView1[1, i].Value.ToString()))
                         {
                             base.dataGridView1.Rows[i].Cells[1] = new DataGridViewTextBoxCell();
-                            if (num2 != 1)
+                            if (formCount != 1)
                             {
                                 base.dataGridView1.Rows[i].Cells[1].ReadOnly = false;
                                 // The pale yellow background (255, 251, 166) marks cells the user
                                 // is expected to fill in.
-                                base.dataGridView1.Rows[i].Cells[1].Style.BackColor = Color.FromArgb(0xff, 0xfb, 0xa6);
+                                base.dataGridView1.Rows[i].Cells[1].Style.BackColor = Color.FromArgb(255, 251, 166);
                             }
                         }
                     }
