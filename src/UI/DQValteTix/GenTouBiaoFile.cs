@@ -67,17 +67,17 @@ namespace TorveRex.UI.DQValteTix
                 Directory.CreateDirectory(KBDir);
                 KaiBiaoManage kbManage = new KaiBiaoManage(this.TBContext);
                 //拆分标书
-                string KBBSDir, KBYBBDir, KBYBBGuid, BSXSDXPath;
+                string KBBSFile, KBYBBDir, KBYBBGuid, BSXSDXPath;
                 try
                 {
-                    kbManage.SeparateBS(UnJMFile, KBDir, out KBBSDir, out KBYBBDir, out KBYBBGuid, out BSXSDXPath);
+                    kbManage.SeparateBS(UnJMFile, KBDir, out KBBSFile, out KBYBBDir, out KBYBBGuid, out BSXSDXPath);
                     if (TBFileType == GenType.gtb)
                     {
                         string fileQDSql = "select BinFile,RealName,FileGuid,FileCatalog from TBFiles where FileType=330 ";//投标清单
                         DataView dvQD = this.TBContext.ProjectFileInfo.ExecuteDataView(fileQDSql);
                         // For this generation type, a project holding an imported bid bill (type
                         // 330) must produce a bill in the split bid.
-                        if (dvQD.Count > 0 && !File.Exists(KBBSDir))
+                        if (dvQD.Count > 0 && !File.Exists(KBBSFile))
                         {
                             throw new Exception("标书文件存在问题:投标清单不存在，请重新生成标书！");
                         }
@@ -95,7 +95,7 @@ namespace TorveRex.UI.DQValteTix
                 {
                     // Bid bill against tender bill is compared only for type 1 projects with
                     // section type 1, and only when the split produced a bill.
-                    if (this.TBContext.ProjectFileInfo.CurrentProject.XMType == "1" && this.TBContext.ProjectFileInfo.CurrentProject.BiaoDuanType == "1" && File.Exists(KBBSDir))
+                    if (this.TBContext.ProjectFileInfo.CurrentProject.XMType == "1" && this.TBContext.ProjectFileInfo.CurrentProject.BiaoDuanType == "1" && File.Exists(KBBSFile))
                     {
                         CheckBSForm checkForm = new CheckBSForm();
                         checkForm.TBContext = this.TBContext;
@@ -110,7 +110,7 @@ namespace TorveRex.UI.DQValteTix
                         }
                         if (File.Exists(zbQDFile)) File.Delete(zbQDFile);
                         File.WriteAllBytes(zbQDFile, qdContent);
-                        checkForm.CheckBS(KBBSDir, zbQDFile, false, true, this.TBContext.DQInfo, "");
+                        checkForm.CheckBS(KBBSFile, zbQDFile, false, true, this.TBContext.DQInfo, "");
                     }
                 }
                 catch (Exception ex)
@@ -130,8 +130,7 @@ namespace TorveRex.UI.DQValteTix
                     throw new Exception("标书文件中存在问题!");
                 }
 
-                string BWMsg = string.Empty;
-                BWMsg = CheckBSExtern(TestFile);
+                string BWMsg = CheckBSExtern(TestFile);
                 if (!string.IsNullOrEmpty(BWMsg)) return BWMsg;
 
                 return "";
