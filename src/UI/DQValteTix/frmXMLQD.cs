@@ -59,18 +59,18 @@ namespace TorveRex.UI.DQValteTix
                     }
 
                     //用户工程量清单
-                    string filepath = this.TBContext.TemplateTmpPath + this.OpenNodeName + ".xml";
+                    string nodeFile = this.TBContext.TemplateTmpPath + this.OpenNodeName + ".xml";
                     if (File.Exists(filePath))
                     {
                         // Overwrites any earlier import for this node.
-                        File.Copy(filePath, filepath, true);
+                        File.Copy(filePath, nodeFile, true);
                     }
 
                     // Parsed before saving, so a file that fails to parse throws into the handler
                     // below and is not stored.
-                    InitDataGrid(filepath);
+                    InitDataGrid(nodeFile);
 
-                    this.TBContext.ProjectFileInfo.SaveFile(this.OpenNodeName,this.FileCatalog,filepath,"0","");
+                    this.TBContext.ProjectFileInfo.SaveFile(this.OpenNodeName,this.FileCatalog,nodeFile,"0","");
                     // Also keeps the imported file as type 330; bid generation later checks for
                     // this record.
                     this.TBContext.ProjectFileInfo.SaveFile("投标原始清单", this.FileCatalog, filePath, "330", "");
@@ -134,7 +134,7 @@ namespace TorveRex.UI.DQValteTix
                             jsxmNode = doc.SelectSingleNode("浙江省建设工程计价成果文件数据标准/建设项目信息表");
                             if (jsxmNode != null)
                             {
-                                version = jsxmNode.Attributes["接口版本"].Value.ToString();
+                                version = jsxmNode.Attributes["接口版本"].Value;
                             }
                         }
                         catch (Exception ex)
