@@ -65,7 +65,6 @@ namespace TorveRex.UI.DQValteTix
 
                     //转换文档根节点名
                     doc.InnerXml = doc.InnerXml.Replace("JingJiBiao", "浙江省建设工程计价成果文件数据标准");
-                    XmlNode rootNode = doc.SelectSingleNode("/浙江省建设工程计价成果文件数据标准");
 
                     ms = new MemoryStream();
                     doc.Save(ms);
@@ -95,7 +94,6 @@ namespace TorveRex.UI.DQValteTix
 
                             //转换文档根节点名
                             doc.InnerXml = doc.InnerXml.Replace("JingJiBiao", "浙江省建设工程计价成果文件数据标准");
-                            XmlNode rootNode = doc.SelectSingleNode("/浙江省建设工程计价成果文件数据标准");
 
                             ms = new MemoryStream();
                             doc.Save(ms);
