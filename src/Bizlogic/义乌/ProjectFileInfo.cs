@@ -61,7 +61,6 @@ namespace TorveRex.Bizlogic.义乌
                 //修改文件名称，目的为了防止打开文件之前保存于该文件目录的数据被覆盖
                 if (File.Exists(ProjectFile))
                 {
-                    string xmName = Path.GetFileNameWithoutExtension(ProjectFile);
                     // The copy gets a fresh GUID name so an existing file of the same name in the
                     // folder is not overwritten.
                     string newPrjFile = Path.Combine(Path.GetDirectoryName(ProjectFile), Guid.NewGuid().ToString() + Path.GetExtension(ProjectFile));
@@ -91,8 +90,7 @@ namespace TorveRex.Bizlogic.义乌
                 if (fileSofeArea.ToUpper() != cAreaName.ToUpper() && fileSofeArea.ToUpper() != cAliasName.ToUpper() && dvSoftware.Count <= 0)
                 {                    
                     Golobal.Log.Error("此投标文件制作软件不能打开此文件，请选择对应的投标文件制作软件!");
-                    string dqName = "";
-                    dqName = this.context.BasicDB.AreaAliasName;
+                    string dqName = this.context.BasicDB.AreaAliasName;
                     if (string.IsNullOrEmpty(dqName))
                     {
                         dqName = this.context.Area;
@@ -300,7 +298,7 @@ namespace TorveRex.Bizlogic.义乌
                     string version = "";
                     try
                     {
-                        version = jsxmNode.Attributes["接口版本"].Value.ToString();
+                        version = jsxmNode.Attributes["接口版本"].Value;
                     }
                     catch (Exception ex)
                     {
